@@ -1,0 +1,7 @@
+namespace Container
+{
+    public interface IRunnable
+    {
+        void Run();
+    }
+}

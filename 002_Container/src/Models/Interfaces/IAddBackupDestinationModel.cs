@@ -1,0 +1,9 @@
+namespace Container.Models.Interfaces
+{
+    using Container.StaticData;
+
+    public interface IAddBackupDestinationModel
+    {
+        IStaticData GetStaticData();
+    }
+}

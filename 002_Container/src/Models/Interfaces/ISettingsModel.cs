@@ -1,0 +1,6 @@
+namespace Container.Models.Interfaces
+{
+    public interface ISettingsModel
+    {
+    }
+}

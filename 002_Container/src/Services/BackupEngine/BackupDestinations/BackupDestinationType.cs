@@ -1,0 +1,8 @@
+namespace Container.Services.BackupEngine.BackupDestinations
+{
+    public enum BackupDestinationType
+    {
+        Local,
+        Dropbox
+    }
+}
