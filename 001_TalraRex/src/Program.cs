@@ -31,7 +31,7 @@ namespace TalraRex
                         // The engine gets the same Config object that Info holds and a temporary
                         // directory prepared by the static data.
                         e.Info.BackupController = new SlackBackupEngine(
-                            null,
+                            new CustomBackupExceptionDetector(),
                             e.Info.Config,
                             e.Info.StaticData.PrepareTemporaryDirectory()
                         );

@@ -42,7 +42,7 @@ namespace TalraRex
             string teamName = await GetTeamNameAsync(client);
             Logger.Trace("BackupController.MakeBackupAsync: teamName: {0}", teamName);
 
-            string backupDirectory = (this.configProps.BackupDestinations.First() as LocalBackupDestination).FullPath;
+            string backupDirectory = this.ReferenceLocalBackupDestination.FullPath;
             string exportDirectory = this.PrepareExportDirectory(backupDirectory, teamName);
 
             await DownloadUsersAsync(client, exportDirectory);
@@ -66,7 +66,7 @@ namespace TalraRex
                 Logger.Trace("BackupController.MakeBackupAsync: zipped");
                 string fileSizeStr = SizeUtils.SizeSuffix(new FileInfo(zipFileName).Length);
                 Logger.Trace("BackupController.MakeBackupAsync: zip file size is {0}", fileSizeStr);
-                result.Add(new LocalDataSyncCommand(zipFileName, DataSyncFileOperation.Add));
+                result.Add(new LocalDataSyncCommand(zipFileName, DataSyncFileOperation.Create));
             });
 
             Logger.Trace("BackupController.MakeBackupAsync: delete {0} directory", exportDirectory);

@@ -289,8 +289,8 @@ namespace Container.Services.BackupEngine
         }
 
         /// <summary>
-        /// Both paths are lower-cased, so remote names lose their original case. The relative name
-        /// is taken against the reference folder.
+        /// The local name keeps its case, so it still names the file; only the remote relative name,
+        /// taken against the reference folder, is lower-cased.
         /// </summary>
         internal List<RemoteDataSyncCommand> ConvertLocalDataSyncCommandsToRemote(string localPath, List<LocalDataSyncCommand> localDataSyncCommands)
         {
@@ -299,7 +299,7 @@ namespace Container.Services.BackupEngine
             {
                 converted.Add(
                     new RemoteDataSyncCommand(
-                        DirectoryUtils.NormalizePath(ldsc.LocalFileName).ToLower(),             // local filename
+                        DirectoryUtils.NormalizePath(ldsc.LocalFileName),             // local filename
                         DirectoryUtils.GetRelativeFileName(localPath, ldsc.LocalFileName).ToLower(),  // remote relative file name
                         ldsc.Operation));
             }

@@ -82,13 +82,13 @@ namespace Container.Services.BackupEngine.BackupDestinations
                     // Update uses Overwrite instead.
                     await client.Files.UploadAsync(
                         new CommitInfo(fullRemoteFileName, WriteMode.Add.Instance, false, null, false), 
-                        GenerateStreamFromString(System.IO.File.ReadAllText(localFileName)));
+                        new MemoryStream(File.ReadAllBytes(localFileName)));
                 }
                 else if (fileOperation == DataSyncFileOperation.Update)
                 {
                     await client.Files.UploadAsync(
                         new CommitInfo(fullRemoteFileName, WriteMode.Overwrite.Instance, false, null, false),
-                        GenerateStreamFromString(System.IO.File.ReadAllText(localFileName)));
+                        new MemoryStream(File.ReadAllBytes(localFileName)));
                 }
                 else if (fileOperation == DataSyncFileOperation.Remove)
                 {
@@ -97,16 +97,6 @@ namespace Container.Services.BackupEngine.BackupDestinations
             }
         }
 
-
-        private Stream GenerateStreamFromString(string s)
-        {
-            var stream = new MemoryStream();
-            var writer = new StreamWriter(stream);
-            writer.Write(s);
-            writer.Flush();
-            stream.Position = 0;
-            return stream;
-        }
 
         public override string ToString()
         {
