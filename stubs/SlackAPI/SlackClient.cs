@@ -117,12 +117,12 @@ namespace SlackAPI
 
         private class Workspace
         {
-            public string team;
-            public string token;
-            public string code;
-            public User[] users;
-            public Channel[] channels;
-            public Dictionary<string, Message[]> history;
+            public string team { get; set; }
+            public string token { get; set; }
+            public string code { get; set; }
+            public User[] users { get; set; }
+            public Channel[] channels { get; set; }
+            public Dictionary<string, Message[]> history { get; set; }
 
             public static Workspace Load()
             {
