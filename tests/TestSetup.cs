@@ -39,10 +39,10 @@ namespace Tests
         /// <summary>
         /// The settings and the engine as Program.cs builds them, with a saved access token.
         /// </summary>
-        public SlackBackupEngine CreateEngine(out TalraRexConfigProps config, string accessToken = "xoxp-test")
+        public SlackBackupEngine CreateEngine(out TalraRexConfigProps config)
         {
             config = (TalraRexConfigProps)ConfigCreator.CreateConfigProps(typeof(TalraRexConfigProps));
-            config.AccessToken = accessToken;
+            config.AccessToken = "xoxp-test";
             SlackBackupEngine engine = new SlackBackupEngine(new CustomBackupExceptionDetector(), config, this.PathOf("Temp"));
             engine.SetStatusModel(this.Status);
             return engine;
