@@ -32,6 +32,13 @@ namespace Tests
             await destination.PerformFileOperationAsync(source, "a/b.txt", DataSyncFileOperation.Update);
             Assert.Equal("second", File.ReadAllText(copy));
 
+            // A source that another reader holds open is read, not opened for writing.
+            using (File.OpenRead(source))
+            {
+                await destination.PerformFileOperationAsync(source, "a/c.txt", DataSyncFileOperation.Create);
+            }
+            Assert.Equal("second", File.ReadAllText(this.setup.PathOf("destination/a/c.txt")));
+
             await destination.PerformFileOperationAsync(source, "a/b.txt", DataSyncFileOperation.Remove);
             Assert.False(File.Exists(copy));
 

@@ -48,6 +48,13 @@ namespace Tests
             config.BackupDestinations.Add(new LocalBackupDestination(1, this.setup.PathOf("second"), "second", true));
 
             Assert.Equal(3, await engine.GetTotalBackupDirectorySizeMbsAsync());
+
+            // Above int.MaxValue bytes (a sparse 3 GB file) the megabytes are still right.
+            using (FileStream big = File.Create(this.setup.PathOf("first/big.bin")))
+            {
+                big.SetLength(3L * 1024 * 1024 * 1024);
+            }
+            Assert.Equal(3 + 3 * 1024, await engine.GetTotalBackupDirectorySizeMbsAsync());
         }
 
         [Fact]

@@ -70,6 +70,23 @@ namespace Tests
         }
 
         [Fact]
+        public async Task TeamNameWithAPathSeparatorStillGivesOneZipInTheBackupFolder()
+        {
+            JObject workspace = JObject.Parse(File.ReadAllText(this.setup.PathOf("workspace.json")));
+            workspace["team"] = "R&D/Ops";
+            File.WriteAllText(this.setup.PathOf("workspace.json"), workspace.ToString());
+            TalraRexConfigProps config;
+            var engine = this.setup.CreateEngine(out config);
+            string backupFolder = this.setup.PathOf("Backup");
+            config.BackupDestinations.Add(new LocalBackupDestination(0, backupFolder, "local", true));
+
+            await engine.RunBackupAsync();
+
+            Assert.Empty(Directory.GetDirectories(backupFolder));
+            Assert.StartsWith("R&D_Ops_", Path.GetFileName(Assert.Single(Directory.GetFiles(backupFolder))));
+        }
+
+        [Fact]
         public async Task BackupToDropboxOnlyLeavesZipThereAndRemovesTemporaryReferenceFolder()
         {
             TalraRexConfigProps config;

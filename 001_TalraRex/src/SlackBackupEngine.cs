@@ -142,7 +142,7 @@ namespace TalraRex
                         }
                         else
                         {
-                            Logger.Error("BackupController.DownloadAllMessages: response is not ok", ObjectDumper.WriteToString(channelMessageHistory));
+                            Logger.Error("BackupController.DownloadAllMessages: response is not ok: {0}", ObjectDumper.WriteToString(channelMessageHistory));
                             throw new InvalidOperationException("BackupController.DownloadAllMessages: can't get channels");
                         }
                     }
@@ -159,8 +159,9 @@ namespace TalraRex
                 Logger.Trace("BackupController.DownloadAllMessages: waiting for response");
                 if (!evnt.WaitOne(this.criticalWaitTime))
                 {
-                    Logger.Error("BackupController.DownloadAllMessages: don't get callback from Slack API, stop downloading messages.");
-                    break;
+                    string message = "BackupController.DownloadAllMessages: don't get callback from Slack API.";
+                    Logger.Error(message);
+                    throw new InvalidOperationException(message);
                 }
 
                 if (exception != null)
@@ -252,7 +253,7 @@ namespace TalraRex
                         }
                         else
                         {
-                            Logger.Error("BackupController.DownloadChannelsAsync: response is not ok", ObjectDumper.WriteToString(channelListResponse));
+                            Logger.Error("BackupController.DownloadChannelsAsync: response is not ok: {0}", ObjectDumper.WriteToString(channelListResponse));
                             throw new InvalidOperationException("BackupController.DownloadChannelsAsync: can't get channels");
                         }
                     }
@@ -268,7 +269,9 @@ namespace TalraRex
 
                 if (!evnt.WaitOne(this.criticalWaitTime))
                 {
-                    Logger.Error("BackupController.DownloadChannelsAsync: don't get callback from Slack API.");
+                    string message = "BackupController.DownloadChannelsAsync: don't get callback from Slack API.";
+                    Logger.Error(message);
+                    throw new InvalidOperationException(message);
                 }
                 
                 if (exception != null)
@@ -334,7 +337,9 @@ namespace TalraRex
 
                 if (!evnt.WaitOne(this.criticalWaitTime))
                 {
-                    Logger.Error("BackupController.DownloadUsers: don't get callback from Slack API.");
+                    string message = "BackupController.DownloadUsers: don't get callback from Slack API.";
+                    Logger.Error(message);
+                    throw new InvalidOperationException(message);
                 }
 
                 if (exception != null)
@@ -350,6 +355,10 @@ namespace TalraRex
         {
             DateTime now = DateTime.Now;
             string backupName = string.Format("{0}_{1}", teamName, now.ToString("yyyy_MMMM_dd-HH_mm_ss"));
+            foreach (char invalidChar in Path.GetInvalidFileNameChars())
+            {
+                backupName = backupName.Replace(invalidChar, '_');
+            }
 
             string fullExportDirectoryName = Path.Combine(backupDestination, backupName);
             Logger.Trace("BackupController.PrepareExportDirectory: fullExportDirectoryName: {0}", fullExportDirectoryName);
@@ -399,7 +408,9 @@ namespace TalraRex
 
                 if (!evnt.WaitOne(this.criticalWaitTime))
                 {
-                    Logger.Error("BackupController.GetTeamNameAsync: don't get callback from Slack API.");
+                    string message = "BackupController.GetTeamNameAsync: don't get callback from Slack API.";
+                    Logger.Error(message);
+                    throw new InvalidOperationException(message);
                 }
 
                 if (exception != null)
@@ -637,6 +648,7 @@ namespace TalraRex
                                 else
                                 {
                                     Logger.Trace("BackupController.GetAuthInfoAsync: can't find code in the request");
+                                    getContextTask.Result.Response.Close();
                                 }
                             }
                             else
@@ -755,6 +767,7 @@ namespace TalraRex
                 }
                 catch
                 {
+                    httpListener.Close();
                     continue;
                 }
 

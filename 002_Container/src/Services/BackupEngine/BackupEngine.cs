@@ -121,10 +121,9 @@ namespace Container.Services.BackupEngine
             if (destination != null)
             {
                 var totalBytes = await destination.GetBackupDesinationUsedSpaceBytesAsync();
-                // The cast to int comes before the division, so byte counts above int.MaxValue
-                // (about 2 GB) overflow first. Example: 5,242,880 bytes gives 5 MB.
-                totalBackupDirectoryUsedSpaceMbs = (int)totalBytes; 
-                totalBackupDirectoryUsedSpaceMbs /= (1024 * 1024);
+                // Divided before the cast to int, so byte counts above int.MaxValue (about 2 GB)
+                // don't overflow. Example: 5,242,880 bytes gives 5 MB.
+                totalBackupDirectoryUsedSpaceMbs = (int)(totalBytes / (1024 * 1024));
             }
 
             return totalBackupDirectoryUsedSpaceMbs;

@@ -72,9 +72,9 @@ namespace Container.Services.BackupEngine.BackupDestinations
 
         private async Task CopyFileAsync(string sourcePath, string destinationPath)
         {
-            // FileMode.Open with the default access and no sharing fails if another process holds
-            // the source open.
-            using (Stream source = File.Open(sourcePath, FileMode.Open))
+            // Opened for reading only, so a read-only source, or one another process reads, is
+            // still copied.
+            using (Stream source = File.OpenRead(sourcePath))
             {
                 // Create all parent directories
                 var directory = System.IO.Path.GetDirectoryName(destinationPath);
