@@ -136,7 +136,7 @@ namespace TalraRex
                                 }
                                 else
                                 {
-                                    Logger.Error("BackupController.DownloadAllMessages: latestMessageTimeStamp is null", latestMessageTimeStamp);
+                                    Logger.Error("BackupController.DownloadAllMessages: latestMessageTimeStamp is null");
                                 }
                             }
                         }
@@ -228,7 +228,7 @@ namespace TalraRex
 
         private async Task<List<Channel>> DownloadChannelsAsync(SlackClient client, string exportDirectory)
         {
-            List<Channel> result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 List<Channel> channels = new List<Channel>();
                 AutoResetEvent evnt = new AutoResetEvent(false);
@@ -242,13 +242,13 @@ namespace TalraRex
                         {
                             channels = channelListResponse.channels.ToList();
                             string str = JsonConvert.SerializeObject(channelListResponse.channels, Formatting.Indented, new JsonSerializerSettings() { StringEscapeHandling = StringEscapeHandling.EscapeHtml });
-                            string usersPath = Path.Combine(exportDirectory, this.channelsJsonFile);
-                            using (StreamWriter fileWriter = new StreamWriter(usersPath))
+                            string channelsPath = Path.Combine(exportDirectory, this.channelsJsonFile);
+                            using (StreamWriter fileWriter = new StreamWriter(channelsPath))
                             {
                                 fileWriter.WriteLine(str);
                             }
 
-                            string fileSizeStr = SizeUtils.SizeSuffix(new FileInfo(usersPath).Length);
+                            string fileSizeStr = SizeUtils.SizeSuffix(new FileInfo(channelsPath).Length);
                             Logger.Trace("BackupController.DownloadChannelsAsync: file size is {0}", fileSizeStr);
                         }
                         else
@@ -281,8 +281,6 @@ namespace TalraRex
 
                 return channels;
             });
-
-            return result;
         }
 
         private async Task DownloadUsersAsync(SlackClient client, string exportDirectory)
@@ -443,8 +441,7 @@ namespace TalraRex
             {
                 Logger.Trace("BackupController.GetAccessTokenAsync: extracted access token from config, will check if it is expired.");
                 SlackClient slackClient = new SlackClient(accessToken);
-                bool isReauthNeeded = await IsReauthNeededAsync(slackClient);
-                reauthorize = isReauthNeeded;
+                reauthorize = await IsReauthNeededAsync(slackClient);
             }
             else
             {
@@ -470,12 +467,10 @@ namespace TalraRex
         {
             Logger.Trace("BackupController.IsReauthNeededAsync: begin");
 
-            bool result = false;
-            result = await Task.Run(() =>
+            bool result = await Task.Run(() =>
             {
                 bool reauthIsNeeded = false;
                 AutoResetEvent testAuthStopWaitHandle = new AutoResetEvent(false);
-                int criticalWaitTime = 120000;
                 Exception exception = null;
 
                 slackClient.TestAuth((authTestResponse) =>
@@ -504,7 +499,7 @@ namespace TalraRex
                     }
                 });
 
-                if (!testAuthStopWaitHandle.WaitOne(criticalWaitTime))
+                if (!testAuthStopWaitHandle.WaitOne(this.criticalWaitTime))
                 {
                     string message = "BackupController.IsReauthNeededAsync: can't finish auth test. Probably can't access slack.com.";
                     Logger.Error(message);
@@ -535,7 +530,6 @@ namespace TalraRex
             {
                 string res = string.Empty;
                 AutoResetEvent accessTokenStopWaitHandle = new AutoResetEvent(false);
-                int criticalWaitTime = 120000;
                 Exception exception = null;
 
                 SlackClient.GetAccessToken((accessTokenResponse) =>
@@ -564,7 +558,7 @@ namespace TalraRex
                     }
                 }, this.clientId, this.clientSecret, authInfo.SlackRedirectUrl, authInfo.Code);
 
-                if (!accessTokenStopWaitHandle.WaitOne(criticalWaitTime))
+                if (!accessTokenStopWaitHandle.WaitOne(this.criticalWaitTime))
                 {
                     string message = "BackupController.ReauthAsync: can't finish getting access token. Probably can't access slack.com.";
                     Logger.Error(message);
@@ -634,7 +628,7 @@ namespace TalraRex
                                     Logger.Trace("BackupController.GetAuthInfoAsync: send thank you message to web page");
                                     string responseString = "<HTML><BODY>Thank you. You may now close this web page.</BODY></HTML>";
                                     byte[] buffer = System.Text.Encoding.UTF8.GetBytes(responseString);
-                                    response.ContentLength64 = (long)buffer.Length;
+                                    response.ContentLength64 = buffer.Length;
                                     using (Stream output = response.OutputStream)
                                     {
                                         await output.WriteAsync(buffer, 0, buffer.Length);
@@ -675,9 +669,7 @@ namespace TalraRex
                 }
             }
 
-            AuthInfo result = new AuthInfo(slackRedirectUrl, code);
-
-            return result;
+            return new AuthInfo(slackRedirectUrl, code);
         }
 
         private string PrintHttpListenerRequest(HttpListenerRequest request)
