@@ -66,7 +66,7 @@ namespace Container.Services.BackupEngine.BackupDestinations
         /// localFileName is the absolute source; relativeRemoteFileName is resolved against this
         /// destination's root.
         /// </summary>
-        public abstract Task PerformFileOperationAsync(string localFileName, string relativeRemoteFileName, DataSyncFileOperation fileOperations);
+        public abstract Task PerformFileOperationAsync(string localFileName, string relativeRemoteFileName, DataSyncFileOperation fileOperation);
 
         public abstract Task PerformFolderOperationAsync(string relativeFolderName, DataSyncFolderOperation folderOperation);
     }

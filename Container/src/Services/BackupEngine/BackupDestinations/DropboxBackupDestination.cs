@@ -65,7 +65,7 @@ namespace Container.Services.BackupEngine.BackupDestinations
             Utils.Logger.Trace("DropboxBackupDestination.PerformFileOperationAsync: ");
             Utils.Logger.Trace(@"                                     localFileName: {0}", localFileName);
             Utils.Logger.Trace(@"                            relativeRemoteFileName: {0}", relativeRemoteFileName);
-            Utils.Logger.Trace(@"                                    fileOperations: {0}", fileOperation);
+            Utils.Logger.Trace(@"                                     fileOperation: {0}", fileOperation);
 
             // Path.Combine joins with a backslash, which NormalizeDropboxName then turns into "/".
             string fullRemoteFileName = Path.Combine(this.FullDropboxPath, relativeRemoteFileName);

@@ -35,13 +35,13 @@ namespace Container.Services.BackupEngine.BackupDestinations
             return size;
         }
 
-        public override async Task PerformFileOperationAsync(string localFileName, string relativeRemoteFileName, DataSyncFileOperation fileOperations)
+        public override async Task PerformFileOperationAsync(string localFileName, string relativeRemoteFileName, DataSyncFileOperation fileOperation)
         {
             // Relative names arrive lower-cased from the engine, so local copies use lower-case
             // paths.
             var remoteFileLocation = Path.Combine(this.FullPath, relativeRemoteFileName);
 
-            if (fileOperations == DataSyncFileOperation.Create)
+            if (fileOperation == DataSyncFileOperation.Create)
             {
                 // file exists, log message
                 if (File.Exists(remoteFileLocation))
@@ -52,11 +52,11 @@ namespace Container.Services.BackupEngine.BackupDestinations
                 // Create also overwrites an existing file; the warning is the only sign.
                 await CopyFileAsync(localFileName, remoteFileLocation);
             }
-            else if (fileOperations == DataSyncFileOperation.Update)
+            else if (fileOperation == DataSyncFileOperation.Update)
             {
                 await CopyFileAsync(localFileName, remoteFileLocation);
             }
-            else if (fileOperations == DataSyncFileOperation.Remove)
+            else if (fileOperation == DataSyncFileOperation.Remove)
             {
                 if (File.Exists(remoteFileLocation))
                 {
